@@ -1,18 +1,8 @@
-// Stand-in for the chat backend server, which is not in this repository: it relays a Discord channel over a WebSocket
-// (each line on standard input is one Discord message as JSON), takes picture uploads and serves the avatar files.
-using System;
-using System.Collections.Generic;
-using System.IO;
+// Stand-in for the chat backend server: relays Discord messages (lines on standard input) over a WebSocket, takes uploads.
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
-using System.Threading;
-using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.FileProviders;
-using Microsoft.Extensions.Logging;
 
 namespace Backend
 {
@@ -27,7 +17,7 @@ namespace Backend
 
         public static void Main(string[] args)
         {
-            ChatBackend backend = Start(args.Length > 0 ? args[0] : "http://127.0.0.1:5005", args.Length > 1 ? args[1] : "player-token", args.Length > 2 ? args[2] : "files");
+            ChatBackend backend = Start(args[0], args[1], args[2]);
             string line;
             while ((line = Console.ReadLine()) != null)
             {
@@ -39,7 +29,7 @@ namespace Backend
         public static ChatBackend Start(string url, string token, string filesFolder)
         {
             ChatBackend backend = new ChatBackend(url, token, filesFolder);
-            backend.app.StartAsync().Wait();
+            Task.Run(() => backend.app.StartAsync()).Wait();
             return backend;
         }
 
@@ -59,7 +49,7 @@ namespace Backend
 
         public void Stop()
         {
-            app.StopAsync(new CancellationTokenSource(1000).Token).Wait();
+            Task.Run(() => app.StopAsync(new CancellationTokenSource(1000).Token)).Wait();
         }
 
         public void Publish(string line)

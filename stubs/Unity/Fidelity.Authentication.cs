@@ -1,4 +1,4 @@
-// Stand-in for the game's sign-in package Fidelity.Authentication: answers the player's token, or fails when there is none.
+// Stand-in for the game's sign-in package Fidelity.Authentication.
 using System;
 using System.Threading.Tasks;
 

@@ -1,4 +1,4 @@
-// Stand-in for Unity's player loop: one main thread that runs each frame's awaited continuations and coroutine steps.
+// Stand-in for Unity's player loop: the main thread runs each frame's awaited continuations and coroutine steps.
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -9,13 +9,13 @@ namespace UnityEngine
     public static class PlayerLoop
     {
         private static readonly FrameContext context = new FrameContext();
-        private static readonly List<Coroutine> coroutines = new List<Coroutine>();
+        private static readonly List<(MonoBehaviour owner, IEnumerator routine)> coroutines = new List<(MonoBehaviour, IEnumerator)>();
 
         public static void RunFrame()
         {
             EnterMainThread();
             context.Drain();
-            foreach (Coroutine coroutine in coroutines.ToArray())
+            foreach (var coroutine in coroutines.ToArray())
             {
                 if (coroutines.Contains(coroutine) && !(coroutine.routine.Current is AsyncOperation operation && !operation.isDone))
                 {
@@ -29,12 +29,10 @@ namespace UnityEngine
             SynchronizationContext.SetSynchronizationContext(context);
         }
 
-        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
+        internal static void Start(MonoBehaviour owner, IEnumerator routine)
         {
-            Coroutine coroutine = new Coroutine(owner, routine);
-            coroutines.Add(coroutine);
-            Step(coroutine);
-            return coroutine;
+            coroutines.Add((owner, routine));
+            Step((owner, routine));
         }
 
         internal static void StopAll(MonoBehaviour owner)
@@ -42,7 +40,7 @@ namespace UnityEngine
             coroutines.RemoveAll(coroutine => coroutine.owner == owner);
         }
 
-        private static void Step(Coroutine coroutine)
+        private static void Step((MonoBehaviour owner, IEnumerator routine) coroutine)
         {
             if (!coroutine.routine.MoveNext())
             {
@@ -66,18 +64,6 @@ namespace UnityEngine
                     work.Item1(work.Item2);
                 }
             }
-        }
-    }
-
-    public class Coroutine
-    {
-        internal readonly MonoBehaviour owner;
-        internal readonly IEnumerator routine;
-
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            this.owner = owner;
-            this.routine = routine;
         }
     }
 

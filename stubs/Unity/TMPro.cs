@@ -1,4 +1,4 @@
-// Stand-in for Unity's TextMeshPro (TMPro): text laid out one line per '\n', each line as high as the font size.
+// Stand-in for TextMeshPro (TMPro): one line per '\n', each as high as the font size.
 using UnityEngine;
 
 namespace TMPro

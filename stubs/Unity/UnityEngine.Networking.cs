@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.Networking: UnityWebRequest handed on to HttpClient, textures decoded with StbImageSharp.
+// Stand-in for Unity's UnityEngine.Networking: UnityWebRequest handed on to HttpClient.
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -32,22 +32,19 @@ namespace UnityEngine.Networking
     public class MultipartFormFileSection : IMultipartFormSection
     {
         private readonly string name;
-        private readonly byte[] data;
+        private readonly ByteArrayContent content;
         private readonly string fileName;
-        private readonly string contentType;
 
         public MultipartFormFileSection(string name, byte[] data, string fileName, string contentType)
         {
             this.name = name;
-            this.data = data;
+            this.content = new ByteArrayContent(data);
             this.fileName = fileName;
-            this.contentType = contentType;
+            content.Headers.ContentType = new MediaTypeHeaderValue(contentType);
         }
 
         public void AddTo(MultipartFormDataContent form)
         {
-            ByteArrayContent content = new ByteArrayContent(data);
-            content.Headers.ContentType = new MediaTypeHeaderValue(contentType);
             form.Add(content, name, fileName);
         }
     }
@@ -56,7 +53,6 @@ namespace UnityEngine.Networking
     {
         public enum Result
         {
-            InProgress,
             Success,
             ConnectionError,
             ProtocolError,

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): logging, application state, JsonUtility and Texture2D with PNG encoding.
+// Stand-in for the Unity engine (UnityEngine): Debug, Application, JsonUtility and Texture2D.
 using System;
 using System.IO;
 using System.Text.Json;

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): the scene objects that Bowser.Discord calls, and Instantiate as a prefab clone.
+// Stand-in for the Unity engine (UnityEngine): scene objects, and Instantiate as a prefab clone.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -155,14 +155,14 @@ namespace UnityEngine
     {
         public Vector2 sizeDelta;
 
-        public Rect rect => new Rect { width = sizeDelta.x, height = sizeDelta.y };
+        public Rect rect => new Rect { height = sizeDelta.y };
     }
 
     public class MonoBehaviour : Component
     {
-        public Coroutine StartCoroutine(IEnumerator routine)
+        public void StartCoroutine(IEnumerator routine)
         {
-            return PlayerLoop.Start(this, routine);
+            PlayerLoop.Start(this, routine);
         }
 
         public void StopAllCoroutines()
@@ -188,11 +188,9 @@ namespace UnityEngine
 
     public struct Rect
     {
-        public float width;
         public float height;
     }
 
-    [AttributeUsage(AttributeTargets.Field)]
     public class HeaderAttribute : Attribute
     {
         public HeaderAttribute(string header)
@@ -200,7 +198,6 @@ namespace UnityEngine
         }
     }
 
-    [AttributeUsage(AttributeTargets.Field)]
     public class SerializeField : Attribute
     {
     }
