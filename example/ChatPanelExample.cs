@@ -57,9 +57,10 @@ namespace Example
                     Console.WriteLine("Upload: " + discord.GetUploadStatus());
                     upload = false;
                 }
-                if (Describe(data) != shown)
+                string now = Describe(data);
+                if (now != shown)
                 {
-                    shown = Describe(data);
+                    shown = now;
                     Console.Write(shown);
                 }
                 Thread.Sleep(16);
