@@ -33,6 +33,7 @@ namespace Tests
             Publish("1", "first");
             Connect();
             Expect(Line("Alice", "first"));
+            backend.Publish("{\"id\":4}");
             Publish("2", "second");
             Publish("3", "third", "Bob");
             Expect(Line("Alice", "first"), " | second | ", Line("Bob", "third"));
@@ -49,6 +50,8 @@ namespace Tests
             Publish("2", "second", "Bob");
             Expect(Line("Alice", "first"), Line("Bob", "second"));
             Publish("1", "edited");
+            Expect(Line("Alice", "edited"), Line("Bob", "second"));
+            data.messagesRoot.GetChild(0).GetComponent<BowserDiscordViewMessage>().RefreshContent();
             Expect(Line("Alice", "edited"), Line("Bob", "second"));
         }
 
@@ -137,7 +140,8 @@ namespace Tests
             Publish("1", "first", "Alice", "alice.png");
             Publish("2", "second", "Bob", "bob.png");
             Publish("3", "third", "Alice", "alice.png");
-            Expect(Line("Alice", "first", "6x4"), Line("Bob", "second"), Line("Alice", "third", "6x4"));
+            Publish("4", "fourth", "Carol", "carol.png", FreePort());
+            Expect(Line("Alice", "first", "6x4"), Line("Bob", "second"), Line("Alice", "third", "6x4"), Line("Carol", "fourth"));
             Assert.Same(Avatar(0), Avatar(2));
             Assert.Same(data.anonymousUserPicture, Avatar(1));
         }
@@ -179,9 +183,9 @@ namespace Tests
             return discord;
         }
 
-        private void Publish(string id, string content, string author = "Alice", string avatar = "missing.png")
+        private void Publish(string id, string content, string author = "Alice", string avatar = "missing.png", int avatarPort = 0)
         {
-            backend.Publish($"{{\"id\":\"{id}\",\"htmlContent\":\"{content}\",\"htmlHeader\":\"{author}\",\"timestamp\":\"1700000000000\",\"avatarUrl\":\"http://127.0.0.1:{port}/files/{avatar}\"}}");
+            backend.Publish($"{{\"id\":\"{id}\",\"htmlContent\":\"{content}\",\"htmlHeader\":\"{author}\",\"timestamp\":\"1700000000000\",\"avatarUrl\":\"http://127.0.0.1:{(avatarPort > 0 ? avatarPort : port)}/files/{avatar}\"}}");
         }
 
         private static string Line(string author, string content, string avatar = "1x1")

@@ -50,7 +50,7 @@ namespace Bowser.Discord
             UnityWebRequest www = UnityWebRequestTexture.GetTexture(downloadURL);
             yield return www.SendWebRequest();
 
-            if (www.result == UnityWebRequest.Result.ProtocolError)
+            if (www.result != UnityWebRequest.Result.Success)
             {
                 Debug.LogWarning("[BowserDiscordContentCache] Failed fetching avatar picture with URL : " + downloadURL);
                 inFlightRequests[userId]?.Invoke(anonymousUserPicture);

@@ -178,7 +178,7 @@ namespace Bowser.Discord
             catch (ArgumentException ex)
             {
                 Debug.LogError($"[BowserDiscord] Failed to parse JSON string: {jsonString}" + "\n" + $"Original error: {ex}");
-                return new CustomDiscordMessage();
+                return null;
             }
 
             return discordMessage;

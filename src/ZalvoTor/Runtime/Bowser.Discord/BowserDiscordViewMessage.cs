@@ -38,7 +38,7 @@ namespace Bowser.Discord
 
         public void RefreshContent(BowserDiscord.CustomDiscordMessage newMessage = null)
         {
-            message = newMessage;
+            message = newMessage ?? message;
             formattedContent = message.htmlContent;
             ApplyFormattedContent();
             RecalculateLayout();
