@@ -183,9 +183,9 @@ namespace Tests
             return discord;
         }
 
-        private void Publish(string id, string content, string author = "Alice", string avatar = "missing.png", int avatarPort = 0)
+        private void Publish(string id, string content, string author = "Alice", string avatar = "missing.png", int? avatarPort = null)
         {
-            backend.Publish($"{{\"id\":\"{id}\",\"htmlContent\":\"{content}\",\"htmlHeader\":\"{author}\",\"timestamp\":\"1700000000000\",\"avatarUrl\":\"http://127.0.0.1:{(avatarPort > 0 ? avatarPort : port)}/files/{avatar}\"}}");
+            backend.Publish($"{{\"id\":\"{id}\",\"htmlContent\":\"{content}\",\"htmlHeader\":\"{author}\",\"timestamp\":\"1700000000000\",\"avatarUrl\":\"http://127.0.0.1:{avatarPort ?? port}/files/{avatar}\"}}");
         }
 
         private static string Line(string author, string content, string avatar = "1x1")
