@@ -50,7 +50,7 @@ namespace Bowser.Discord
         private CancellationTokenSource cancellationTokenSource;
 
         private string pictureUploadUrl;
-        private string webSockerUrl;
+        private string webSocketUrl;
 
         public BowserDiscord(BowserDiscordData data,
             Camera mainCamera,
@@ -72,7 +72,7 @@ namespace Bowser.Discord
             this.backoffStrategy = backoffStrategy;
 
             this.pictureUploadUrl = pictureUploadUrl;
-            this.webSockerUrl = webSocketUrl;
+            this.webSocketUrl = webSocketUrl;
 
             SetupWebSocket();
         }
@@ -117,7 +117,7 @@ namespace Bowser.Discord
         {
             webSocket = new ClientWebSocket();
 
-            await webSocket.ConnectAsync(new Uri(webSockerUrl), cancellationTokenSource.Token);
+            await webSocket.ConnectAsync(new Uri(webSocketUrl), cancellationTokenSource.Token);
 
             var authenticationData = await authenticationService.GetAuthenticationData();
 
