@@ -257,8 +257,7 @@ namespace Bowser.Discord
 
         private void OnDiscordMessageArrived(CustomDiscordMessage message)
         {
-            string messageId = message.id;
-            if (!viewMessages.ContainsKey(messageId))
+            if (!viewMessages.ContainsKey(message.id))
             {
                 OnMessageCreated(message);
                 return;
